@@ -1,7 +1,5 @@
 using System;
 using System.Drawing.Imaging;
-using Calrefen.Base;
-using Calrefen.Scanner;
 
 namespace Calrefen.FullPage
 {

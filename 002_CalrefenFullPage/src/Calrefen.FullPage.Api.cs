@@ -140,7 +140,7 @@ namespace Calrefen.FullPage
 		private static void _proxy_OnDevicePlugged(bool plugged)
 		{
 			if (null != _private_OnDevicePlugged)
-				_private_OnDevicePlugged(null, new PlugEventArgs( plugged ? PlugState.Connected : PlugState.Disconnected ));
+				_private_OnDevicePlugged(null, new PlugEventArgs( plugged ? PlugState.Plugged : PlugState.Unplugged ));
 		}
 
 		private static event EventHandler<EventArgs> _private_OnDocumentPresent;

@@ -148,6 +148,14 @@ namespace Calrefen.FullPage
         Unplugged = 1
     }
 
+    /// <summary>
+    /// Encoding of the OCR text that the native library reports.
+    /// </summary>
+    public enum TextEncoding
+    {
+        Ascii = 0
+    }
+
     public enum ScanResolution
     {
         Undefined = 0,

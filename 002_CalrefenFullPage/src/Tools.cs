@@ -69,6 +69,35 @@ namespace Calrefen.FullPage
         }
 
         /// <summary>
+        /// Convert bitmap object to raw bitmap data, the inverse of RawToBitmap
+        /// </summary>
+        /// <param name="bmp">Bitmap object</param>
+        /// <returns>Packed RGB data, red first, width*height*3 bytes without row padding</returns>
+        public static byte[] BitmapToRaw(Bitmap bmp)
+        {
+            int width = bmp.Width;
+            int height = bmp.Height;
+            byte[] rawData = new byte[width * height * 3];
+            BitmapData bmpData = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            unsafe
+            {
+                for (int row = 0; row < height; row++)
+                {
+                    Byte* bmpPtr = ((Byte*)bmpData.Scan0.ToPointer()) + (bmpData.Stride * row);
+                    for (int col = 0; col < width; col++)
+                    {
+                        rawData[(row * width + col) * 3 + 0] = *(bmpPtr + (col * 3 + 2)); // red
+                        rawData[(row * width + col) * 3 + 1] = *(bmpPtr + (col * 3 + 1)); // green
+                        rawData[(row * width + col) * 3 + 2] = *(bmpPtr + (col * 3)); // blue
+                    }
+                }
+            }
+            bmp.UnlockBits(bmpData);
+
+            return rawData;
+        }
+
+        /// <summary>
         /// Convert 8bit data to bitmap object
         /// </summary>
         /// <param name="rawData">Data from dll</param>

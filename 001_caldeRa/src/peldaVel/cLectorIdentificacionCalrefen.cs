@@ -53,7 +53,7 @@ namespace peldaVel
         /// </summary>
         void eventoDispositivoDesconectado(object o, PlugEventArgs args)
         {
-            if (args.State == PlugState.UnPlugged)
+            if (args.State == PlugState.Unplugged)
             {
                 conectado = false;
             }
@@ -135,9 +135,9 @@ namespace peldaVel
                         // lights at high resolution.
                         Calrefen.FullPage.Api.SetScanSettings(new Calrefen.FullPage.ScanSettings
                         {
-                            Infrared = Calrefen.FullPage.ScanLightFlags.Yes,
-                            Ultraviolet = Calrefen.FullPage.ScanLightFlags.Yes,
-                            Visible = Calrefen.FullPage.ScanLightFlags.Yes,
+                            Infrared = Calrefen.FullPage.ScanLightFlags.Use,
+                            Ultraviolet = Calrefen.FullPage.ScanLightFlags.Use,
+                            Visible = Calrefen.FullPage.ScanLightFlags.Use,
                             Resolution = Calrefen.FullPage.ScanResolution.High
                         }
                         );
@@ -160,26 +160,26 @@ namespace peldaVel
                         string m = Calrefen.FullPage.Api.GetOcrPc();
                         try
                         {
-                            bmp = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Infrared, Calrefen.FullPage.ImageClipping.Crop, Calrefen.FullPage.ImageOptimize.ColorDeskew);
+                            bmp = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Infrared, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
                             bmp.Save("./imagesScanned/imgInfrarrojo.png", System.Drawing.Imaging.ImageFormat.Png);
                             
                         }
                         catch (Exception ex) { }
                         try
                         {
-                            bmpUV = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Ultraviolet, Calrefen.FullPage.ImageClipping.Crop, Calrefen.FullPage.ImageOptimize.ColorDeskew);
+                            bmpUV = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Ultraviolet, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
                             bmpUV.Save("./imagesScanned/imgUltravioleta.png", System.Drawing.Imaging.ImageFormat.Png);
                         }
                         catch (Exception ex) { }
                         try
                         {
-                            bmpIR = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Visible, Calrefen.FullPage.ImageClipping.Crop, Calrefen.FullPage.ImageOptimize.ColorDeskew);
+                            bmpIR = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Visible, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
                             bmpIR.Save("./imagesScanned/imgVisible.png", System.Drawing.Imaging.ImageFormat.Png);
                         }
                         catch (Exception ex) { }
                         try
                         {
-                            bmpRostro = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Visible, Calrefen.FullPage.ImageClipping.PhotoClip, Calrefen.FullPage.ImageOptimize.ColorDeskew);
+                            bmpRostro = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Visible, Calrefen.FullPage.ImageClipping.Face, Calrefen.FullPage.ImageOptimize.Best);
                             bmpRostro.Save("./imagesScanned/imgRostro.png", System.Drawing.Imaging.ImageFormat.Png);
                         }
                         catch (Exception ex) { }
