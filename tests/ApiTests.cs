@@ -148,6 +148,8 @@ namespace caldeRa.Tests
                 Api.OnTouchUp += up;
                 try
                 {
+                    // The poll looks every 100 ms: let it see the emptied folder first.
+                    Thread.Sleep(300);
                     scanner.Write("ocr.txt", "MRZ");
                     scanner.Write("barcode.txt", "123");
                     scanner.WritePpm("visible.ppm", 4, 4, 1);

@@ -9,7 +9,7 @@ namespace caldeRa.Tests
     /// The scanner stand-in's folder (PAGESCAN_DIR), emptied and filled anew by each test that
     /// takes it; one folder for the whole run, so that no test plugs a device in or out by chance.
     /// </summary>
-    class ScannerFolder : IDisposable
+    public class ScannerFolder : IDisposable
     {
         public const string Identity = "Version=3\nNumber=7\nDeviceVid=0x1234\nDevicePid=66\nFeatures=3\nDeviceSerialNumber=SN-0001\nDeviceFirmwareVersionMajor=2\nBatteryChargeLevel=81\nDisplayWidth=320\nDisplayHeight=240\nUvDull=1\nB900Ink=0\nDocumentMotion=0.25\nAmbientLightArtifacts=0.5\n";
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "caldeRa.tests.scanner");
