@@ -5,7 +5,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Calrefen.FullPage;
 using cyteRio;
 using Newtonsoft.Json;
 using Xunit;
@@ -108,11 +107,6 @@ namespace caldeRa.Tests
             this.bridge = bridge;
         }
 
-        static byte[] Pixels(string base64)
-        {
-            return Tools.BitmapToRaw(new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(base64))));
-        }
-
         [Fact]
         public void GetDispositivosListsEachTypesDevices()
         {
@@ -141,10 +135,10 @@ namespace caldeRa.Tests
                 page.Send("LECTORTARJETAIDENTIDAD", "scanDocument", bridge.scannerId);
                 cMensaje reply = page.Receive("result_scanDocument");
                 Assert.Equal("IDUTO123<<<", reply.data1);
-                Assert.Equal(visible, Pixels(reply.data2));
-                Assert.Equal(ultraviolet, Pixels(reply.data3));
-                Assert.Equal(infrared, Pixels(reply.data4));
-                Assert.Equal(face, Pixels(reply.data5));
+                Assert.Equal(visible, DeviceTests.Pixels(reply.data2));
+                Assert.Equal(ultraviolet, DeviceTests.Pixels(reply.data3));
+                Assert.Equal(infrared, DeviceTests.Pixels(reply.data4));
+                Assert.Equal(face, DeviceTests.Pixels(reply.data5));
                 Assert.Empty(Directory.GetFiles("./imagesScanned"));
             }
         }

@@ -66,7 +66,7 @@ namespace caldeRa.Tests
             return respuesta;
         }
 
-        static byte[] Pixels(string base64)
+        internal static byte[] Pixels(string base64)
         {
             return Tools.BitmapToRaw(new Bitmap(new MemoryStream(Convert.FromBase64String(base64))));
         }
