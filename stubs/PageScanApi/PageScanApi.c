@@ -15,6 +15,7 @@
  *   - what the display shows is written back as display.ppm and display.txt.
  */
 #define _GNU_SOURCE
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdarg.h>
 #include <stdbool.h>
@@ -327,12 +328,19 @@ typedef struct {
     float x, y;
 } events;
 
+/* The managed runtime's own test for shutdown, where the process has one (Mono exports it). */
+static int (*runtimeShuttingDown)(void);
+
 /* Runs on a thread of its own for each round, which ends after it: a thread that stays attached
-   to the managed runtime would keep the process from exiting. */
+   to the managed runtime would keep the process from exiting. A round that starts once the
+   runtime has begun to shut down calls nothing: a thread that attaches to it then can crash the
+   process as it exits. */
 static void *dispatch(void *seen)
 {
     events *e = seen;
     int32_t waitForDocMode = 0;
+    if (runtimeShuttingDown && runtimeShuttingDown())
+        return NULL;
     if (e->plug)
         e->plug(e->plugged);
     if (e->removed)
@@ -398,6 +406,7 @@ static void *poll(void *unused)
 __attribute__((constructor)) static void startPoll(void)
 {
     pthread_t thread;
+    runtimeShuttingDown = (int (*)(void))dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
     pthread_create(&thread, NULL, poll, NULL);
     pthread_detach(thread);
 }
