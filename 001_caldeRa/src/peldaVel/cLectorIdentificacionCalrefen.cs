@@ -183,6 +183,11 @@ namespace peldaVel
                             bmpRostro.Save("./imagesScanned/imgRostro.png", System.Drawing.Imaging.ImageFormat.Png);
                         }
                         catch (Exception ex) { }
+                        // The bitmaps are not needed once saved, so they are released here.
+                        if (bmp != null) bmp.Dispose();
+                        if (bmpUV != null) bmpUV.Dispose();
+                        if (bmpIR != null) bmpIR.Dispose();
+                        if (bmpRostro != null) bmpRostro.Dispose();
                         // The scan is treated as failed only when all four images are missing. A
                         // partial set is still returned.
                         if (bmp==null && bmpUV==null && bmpIR==null && bmpRostro==null)
