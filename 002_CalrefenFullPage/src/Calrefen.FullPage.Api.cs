@@ -1484,8 +1484,11 @@ namespace Calrefen.FullPage
 		public static void StoreDisplay(int page, int position, Image image)
 		{
 			// The Image is copied into a Bitmap so any Image subtype can be converted to raw
-			// bytes. The dimensions sent come from the original image.
-			byte[] data = Tools.BitmapToRaw(new Bitmap(image));			
+			// bytes; the copy is released once converted. The dimensions sent come from the original
+			// image.
+			byte[] data;
+			using (Bitmap copy = new Bitmap(image))
+				data = Tools.BitmapToRaw(copy);
 			PsaException.Assert(Dll.StoreDisplayImage((uint)page, (uint)position, data, (uint)image.Width, (uint)image.Height));
 		}
 
@@ -1523,7 +1526,9 @@ namespace Calrefen.FullPage
 		{
 			// The image is converted and sent for immediate display only; no page or position slot
 			// is written.
-			byte[] data = Tools.BitmapToRaw(new Bitmap(image));
+			byte[] data;
+			using (Bitmap copy = new Bitmap(image))
+				data = Tools.BitmapToRaw(copy);
 			PsaException.Assert(Dll.ShowDisplayImageNoStore(data, (uint)image.Width, (uint)image.Height));
 		}
 		
@@ -1560,7 +1565,9 @@ namespace Calrefen.FullPage
 		{
 			// Same conversion as the image-only overload, with the text sent in the same native
 			// call.
-			byte[] data = Tools.BitmapToRaw(new Bitmap(image));
+			byte[] data;
+			using (Bitmap copy = new Bitmap(image))
+				data = Tools.BitmapToRaw(copy);
 			PsaException.Assert(Dll.ShowDisplayImageNoStoreAndText(data, (uint)image.Width, (uint)image.Height, message));
 		}
 		
