@@ -23,6 +23,6 @@ namespace peldaVel
             tipoDispositivo = clasesDispositivos.LECTORTARJETAIDENTIDAD;
         }
 
-        public abstract void escenarIndentificacion();
+        public abstract void escanearIdentificacion();
     }
 }

@@ -33,12 +33,12 @@ namespace peldaVel
                 // The handler is subscribed before the first connect so plug changes are not
                 // missed. The inicializando flag keeps it from acting until the constructor
                 // finishes.
-                Calrefen.FullPage.Api.OnDevicePlugged += eventoDispositivoDesconectado;
+                Calrefen.FullPage.Api.OnDevicePlugged += eventoConexionDispositivo;
                 Calrefen.FullPage.Api.ConnectToDevice();
                 conectado = true;
                 inicializando = false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A failed first connect leaves conectado false. A later plug-in notification can
                 // still connect, because inicializando is cleared here.
@@ -47,11 +47,10 @@ namespace peldaVel
         }
 
         /// <summary>
-        /// Handles both plug directions, despite its name. Unplug only marks the device
-        /// disconnected. Plug reconnects and asks the orchestrator to rebuild and broadcast the
-        /// device list.
+        /// Handles both plug directions. Unplug only marks the device disconnected. Plug
+        /// reconnects and asks the orchestrator to rebuild and broadcast the device list.
         /// </summary>
-        void eventoDispositivoDesconectado(object o, PlugEventArgs args)
+        void eventoConexionDispositivo(object o, PlugEventArgs args)
         {
             if (args.State == PlugState.Unplugged)
             {
@@ -72,7 +71,7 @@ namespace peldaVel
                         orquestador.ejecutarComando(comando);
                     }
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
             }
         }
 
@@ -83,21 +82,19 @@ namespace peldaVel
         {
             Dictionary<string, string> diccionarioResultados = new Dictionary<string, string>();
             DeviceInfo dispositivoObtenido;
-            bool estado = Calrefen.FullPage.Api.IsDeviceConnected();
-            if (estado)
+            if (Calrefen.FullPage.Api.IsDeviceConnected())
             {
                 dispositivoObtenido = Calrefen.FullPage.Api.GetDeviceInfo();
                 // The id is the Base64 of the UTF-8 name. The same version always yields the same
                 // id, so it stays stable across reconnects.
                 string nombreDispositivo = "CALREFEN V. " + dispositivoObtenido.Version.ToString();
-                byte[] bytesNombre = System.Text.Encoding.UTF8.GetBytes(nombreDispositivo);
-                string idDispositivo = Convert.ToBase64String(bytesNombre);
+                string idDispositivo = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(nombreDispositivo));
                 diccionarioResultados.Add(idDispositivo, nombreDispositivo);
             }
             return diccionarioResultados;
         }
 
-        public override void escenarIndentificacion()
+        public override void escanearIdentificacion()
         {
             
         }
@@ -151,46 +148,46 @@ namespace peldaVel
                             return;
                         }
                         Calrefen.FullPage.Api.Scan();
-                        Bitmap bmp = null;
-                        Bitmap bmpUV = null;
                         Bitmap bmpIR = null;
+                        Bitmap bmpUV = null;
+                        Bitmap bmpVisible = null;
                         Bitmap bmpRostro = null;
                         // The OCR text is read before the images. Each image below has its own
                         // try, so one failed light source does not lose the others.
-                        string m = Calrefen.FullPage.Api.GetOcrPc();
+                        string textoOcr = Calrefen.FullPage.Api.GetOcrPc();
                         try
                         {
-                            bmp = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Infrared, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
-                            bmp.Save("./imagesScanned/imgInfrarrojo.png", System.Drawing.Imaging.ImageFormat.Png);
+                            bmpIR = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Infrared, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
+                            bmpIR.Save("./imagesScanned/imgInfrarrojo.png", System.Drawing.Imaging.ImageFormat.Png);
                             
                         }
-                        catch (Exception ex) { }
+                        catch (Exception) { }
                         try
                         {
                             bmpUV = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Ultraviolet, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
                             bmpUV.Save("./imagesScanned/imgUltravioleta.png", System.Drawing.Imaging.ImageFormat.Png);
                         }
-                        catch (Exception ex) { }
+                        catch (Exception) { }
                         try
                         {
-                            bmpIR = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Visible, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
-                            bmpIR.Save("./imagesScanned/imgVisible.png", System.Drawing.Imaging.ImageFormat.Png);
+                            bmpVisible = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Visible, Calrefen.FullPage.ImageClipping.Document, Calrefen.FullPage.ImageOptimize.Best);
+                            bmpVisible.Save("./imagesScanned/imgVisible.png", System.Drawing.Imaging.ImageFormat.Png);
                         }
-                        catch (Exception ex) { }
+                        catch (Exception) { }
                         try
                         {
                             bmpRostro = Calrefen.FullPage.Api.GetImage(Calrefen.FullPage.LightSource.Visible, Calrefen.FullPage.ImageClipping.Face, Calrefen.FullPage.ImageOptimize.Best);
                             bmpRostro.Save("./imagesScanned/imgRostro.png", System.Drawing.Imaging.ImageFormat.Png);
                         }
-                        catch (Exception ex) { }
+                        catch (Exception) { }
                         // The bitmaps are not needed once saved, so they are released here.
-                        if (bmp != null) bmp.Dispose();
-                        if (bmpUV != null) bmpUV.Dispose();
                         if (bmpIR != null) bmpIR.Dispose();
+                        if (bmpUV != null) bmpUV.Dispose();
+                        if (bmpVisible != null) bmpVisible.Dispose();
                         if (bmpRostro != null) bmpRostro.Dispose();
                         // The scan is treated as failed only when all four images are missing. A
                         // partial set is still returned.
-                        if (bmp==null && bmpUV==null && bmpIR==null && bmpRostro==null)
+                        if (bmpIR==null && bmpUV==null && bmpVisible==null && bmpRostro==null)
                         {
                             comando.resultado = "0";
                             comando.msgError = "Primero debe ingresar la identificaci&oacute;n";
@@ -199,7 +196,7 @@ namespace peldaVel
                         }
                         // Payload order: data1 OCR text, data2 visible, data3 ultraviolet, data4
                         // infrared, data5 face photo. A missing image leaves its field null.
-                        comando.data1 = m;
+                        comando.data1 = textoOcr;
                         if (cArchivo.existeArchivo("./imagesScanned/imgVisible.png"))
                         {
                             comando.data2 = cArchivo.leerArchivo("./imagesScanned/imgVisible.png");
