@@ -146,16 +146,16 @@ namespace caldeRa
         /// </summary>
         public string getDispositivos()
         {
-            string listaDInspositivos = "";
+            string listaDispositivosJson = "";
             foreach (KeyValuePair<string,string> par in lDispositivosConectados)
             {
-                string noDispositivo = "{\"idDispositivo\":\""+ par.Key + "\",\"nombreDispositivo\":\""+par.Value+"\"}";
-                if(listaDInspositivos=="")
-                    listaDInspositivos = noDispositivo;
+                string dispositivoJson = "{\"idDispositivo\":\""+ par.Key + "\",\"nombreDispositivo\":\""+par.Value+"\"}";
+                if(listaDispositivosJson=="")
+                    listaDispositivosJson = dispositivoJson;
                 else
-                    listaDInspositivos = listaDInspositivos +","+noDispositivo;
+                    listaDispositivosJson = listaDispositivosJson +","+dispositivoJson;
             }
-            return ("["+ listaDInspositivos + "]").ToString();
+            return "["+ listaDispositivosJson + "]";
         }
     }
 }
