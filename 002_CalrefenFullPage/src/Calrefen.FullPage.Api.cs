@@ -77,7 +77,7 @@ namespace Calrefen.FullPage
 		{
 			// The native hook is detached first, before the old delegate reference is dropped.
 			// This way the native side never holds a delegate that is no longer rooted.
-			Dll.SetupDebug(null, 16);
+			Dll.SetupDebug(null, Dll.logOff);
 			_logProxyDelegate = null;
 			useHandler = handler;
 			// A null handler leaves native logging detached, which turns forwarding off.
@@ -149,7 +149,7 @@ namespace Calrefen.FullPage
 		/// The native library passes an int by reference. It is ignored here; subscribers only get
 		/// empty EventArgs.
 		/// </summary>
-		private static void _proxy_OnDocument(ref int foo)
+		private static void _proxy_OnDocument(ref int waitForDocMode)
 		{
 			if (null != _private_OnDocumentPresent)
 				_private_OnDocumentPresent(null, new EventArgs());
@@ -469,17 +469,17 @@ namespace Calrefen.FullPage
 		/// </summary>
 		public static ApiInfo GetApiInfo()
 		{
-			TPSAAPIInfo depr;
-			depr = new TPSAAPIInfo();
-			PsaException.Assert(Dll.GetAPIInfo(ref depr));
+			TPSAAPIInfo apiInfo;
+			apiInfo = new TPSAAPIInfo();
+			PsaException.Assert(Dll.GetAPIInfo(ref apiInfo));
 			// The version pointer is read as an ANSI C string.
 			string dllver = Marshal.PtrToStringAnsi(Dll.GetDllVersion());
 			return new ApiInfo() {
 				DllVersion = dllver,
-				DllCompileDate = Tools.CstrToString(depr.CompileDate),
-				DllCompileTime = Tools.CstrToString(depr.CompileTime),
-				ApiVersion = depr.Version,
-				ApiNumber = depr.Number,
+				DllCompileDate = Tools.CstrToString(apiInfo.CompileDate),
+				DllCompileTime = Tools.CstrToString(apiInfo.CompileTime),
+				ApiVersion = apiInfo.Version,
+				ApiNumber = apiInfo.Number,
 			};
 		}
 
@@ -488,9 +488,9 @@ namespace Calrefen.FullPage
 		/// </summary>
 		public static DeviceInfo GetDeviceInfo()
 		{
-			TPSADeviceInfo depr;
-			depr = new TPSADeviceInfo();
-			PsaException.Assert(Dll.GetSystemInfo(ref depr));
+			TPSADeviceInfo deviceInfo;
+			deviceInfo = new TPSADeviceInfo();
+			PsaException.Assert(Dll.GetSystemInfo(ref deviceInfo));
 				
 			uint features;
 			PsaException.Assert(Dll.GetSystemInfoFlags(out features));
@@ -503,11 +503,11 @@ namespace Calrefen.FullPage
 			return new DeviceInfo() {
 				Vid = (Int16)nVid,
 				Pid = (Int16)nPid,
-				CompileDate = Tools.CstrToString(depr.CompileDate),
-				CompileTime = Tools.CstrToString(depr.CompileTime),
+				CompileDate = Tools.CstrToString(deviceInfo.CompileDate),
+				CompileTime = Tools.CstrToString(deviceInfo.CompileTime),
 				Features = (DeviceInfoFlags)features,
-				Version = depr.Version,
-				Number = depr.Number,
+				Version = deviceInfo.Version,
+				Number = deviceInfo.Number,
 			};
 		}
 
@@ -848,19 +848,19 @@ namespace Calrefen.FullPage
 
 		public static ScanSettings GetScanSettings()
 		{
-			TPSAScanSettingsEx depr;
-			depr = new TPSAScanSettingsEx();
+			TPSAScanSettingsEx scanSettings;
+			scanSettings = new TPSAScanSettingsEx();
 			// Light flags and resolution come back as raw integers and are cast to their enums
 			// without validation.
-			PsaException.Assert(Dll.GetScanSettingsEx(out depr));
+			PsaException.Assert(Dll.GetScanSettingsEx(out scanSettings));
 
 			return new ScanSettings() {
-				Infrared = (ScanLightFlags)depr.ScanIRLight,
-				Visible = (ScanLightFlags)depr.ScanVisibleLight,
-				Ultraviolet = (ScanLightFlags)depr.ScanUvOnlyLight,
-				UltravioletVisible = (ScanLightFlags)depr.ScanUV3Light,
-				Resolution = (ScanResolution)depr.Resolution,
-				Flags = depr.ScanFlags,
+				Infrared = (ScanLightFlags)scanSettings.ScanIRLight,
+				Visible = (ScanLightFlags)scanSettings.ScanVisibleLight,
+				Ultraviolet = (ScanLightFlags)scanSettings.ScanUvOnlyLight,
+				UltravioletVisible = (ScanLightFlags)scanSettings.ScanUV3Light,
+				Resolution = (ScanResolution)scanSettings.Resolution,
+				Flags = scanSettings.ScanFlags,
 			};
 		}
 		
@@ -1179,13 +1179,13 @@ namespace Calrefen.FullPage
 					{
 						case ImageClipping.Document:
 							// The current JpegQuality is read at prepare time.
-							PsaException.Assert(Dll.PrepareJpegClippedDocumentImage((int)light, (int)optimize, (short)_jpegQuality, out nSize));
+							PsaException.Assert(Dll.PrepareJpegClippedDocumentImage((int)light, (int)optimize, _jpegQuality, out nSize));
 							break;
 						case ImageClipping.Face:
-							PsaException.Assert(Dll.PrepareJpegFacialImage((int)light, (int)optimize, (short)_jpegQuality, out nSize));
+							PsaException.Assert(Dll.PrepareJpegFacialImage((int)light, (int)optimize, _jpegQuality, out nSize));
 							break;
 						default:
-							PsaException.Assert(Dll.PrepareJpegImage((int)light, (int)optimize, (short)_jpegQuality, out nSize));
+							PsaException.Assert(Dll.PrepareJpegImage((int)light, (int)optimize, _jpegQuality, out nSize));
 							break;
 					}
 
@@ -1227,8 +1227,7 @@ namespace Calrefen.FullPage
 			// The caller owns and must dispose it.
 			byte[] rawdata = GetImageBytes(light, optimize, ImageFileType.Raw, clipping, out dwWidth, out dwHeight);
 			
-			Bitmap imgResult = null;
-			imgResult = Tools.RawToBitmap(rawdata, dwWidth, dwHeight);
+			Bitmap imgResult = Tools.RawToBitmap(rawdata, dwWidth, dwHeight);
 			
 			int nPixelX, nPixelY;
 			// Density is read separately from the current scan settings, in pixels per meter.
@@ -1317,14 +1316,14 @@ namespace Calrefen.FullPage
 		/// <returns>A string of bytes</returns>
 		public static byte[] GetMsr()
 		{
-			bool hasErrors = false;
-			int track = 0;
+			bool found = false;
+			int length = 0;
 			UIntPtr pLength;
-			// Reads status and length first. hasErrors is read but does not affect the result.
-			PsaException.Assert(Dll.ReadMsr(out hasErrors, out track, out pLength));
+			// Reads status and length first. found is read but does not affect the result.
+			PsaException.Assert(Dll.ReadMsr(out found, out length, out pLength));
 
-			// A track value of 0 means no data, and null is returned without a copy call.
-			if (0 == track)
+			// A length of 0 means no data, and null is returned without a copy call.
+			if (0 == length)
 				return null;
 
 			byte[] pData = new byte[(uint)pLength];
@@ -1347,14 +1346,14 @@ namespace Calrefen.FullPage
 		/// <returns>A string of bytes</returns>
 		public static byte[] GetBarcode()
 		{
-			bool hasErrors = false;
-			int track = 0;
+			bool found = false;
+			int length = 0;
 			UIntPtr pLength;
-			// Reads status and length first. hasErrors is read but does not affect the result.
-			PsaException.Assert(Dll.ReadBarcode(out hasErrors, out track, out pLength));
+			// Reads status and length first. found is read but does not affect the result.
+			PsaException.Assert(Dll.ReadBarcode(out found, out length, out pLength));
 
-			// A track value of 0 means no data, and null is returned without a copy call.
-			if (0 == track)
+			// A length of 0 means no data, and null is returned without a copy call.
+			if (0 == length)
 				return null;
 
 			byte[] pData = new byte[(uint)pLength];
@@ -1395,19 +1394,19 @@ namespace Calrefen.FullPage
 		/// </summary>
 		public static LedSettings GetStatusLed(bool active)
 		{
-			LedSettings depr;
-			depr = new LedSettings();
+			LedSettings settings;
+			settings = new LedSettings();
 			TPSAStatusLEDSettings led;
 			led = new TPSAStatusLEDSettings();
 			// The active flag selects which stored LED configuration is read.
 			PsaException.Assert(Dll.GetStatusLEDSettings(active, out led));
-			depr.Enabled = led.Enabled;
-			depr.Color = (LedColor)led.Color;
-			depr.Duration = (int)led.Duration;
-			depr.HighTime = (int)led.HighTime;
-			depr.LowTime = (int)led.LowTime;
-			depr.Usage = (LedUsage)led.Usage;
-			return depr;
+			settings.Enabled = led.Enabled;
+			settings.Color = (LedColor)led.Color;
+			settings.Duration = (int)led.Duration;
+			settings.HighTime = (int)led.HighTime;
+			settings.LowTime = (int)led.LowTime;
+			settings.Usage = (LedUsage)led.Usage;
+			return settings;
 		}
 
 		/// <summary>
@@ -1448,17 +1447,17 @@ namespace Calrefen.FullPage
 		/// </summary>
 		public static BuzzerSettings GetBuzzer()
 		{
-			BuzzerSettings depr;
-			depr = new BuzzerSettings();
+			BuzzerSettings settings;
+			settings = new BuzzerSettings();
 			TPSABuzzerSettings2 buzzer;
 			buzzer = new TPSABuzzerSettings2();
 			PsaException.Assert(Dll.GetBuzzerSettings2(out buzzer));
 			
-			depr.Volume = buzzer.Volume;
-			depr.Duration = buzzer.Duration;
-			depr.HighTime = buzzer.HighTime;
-			depr.LowTime = buzzer.LowTime;
-			return depr;
+			settings.Volume = buzzer.Volume;
+			settings.Duration = buzzer.Duration;
+			settings.HighTime = buzzer.HighTime;
+			settings.LowTime = buzzer.LowTime;
+			return settings;
 		}
 
 		/// <summary>
@@ -1636,7 +1635,7 @@ namespace Calrefen.FullPage
 			PsaException.Assert(Dll.ThumbnailGetResolutionInfo(out outImageWidth, out outImageHeight, out outPixelDensityX, out outPixelDensityY));
 			
 			// image().SetResolution
-			bmp.SetResolution((float)outPixelDensityX*25.4f/1000.0f, (float)outPixelDensityY*25.4f/1000.0f);
+			bmp.SetResolution(outPixelDensityX*25.4f/1000.0f, outPixelDensityY*25.4f/1000.0f);
 			
 			return bmp;
 		}
